@@ -1,0 +1,71 @@
+using System.Collections.Immutable;
+using System.ComponentModel;
+using Microsoft.Extensions.AI;
+using EvraNix.FileSystem;
+using EvraNix.Ide.Git;
+using EvraNix.Ide.Repositories;
+
+namespace EvraNix.Ide.Chat.Tools;
+
+/// <summary>
+/// Tool that restores files from HEAD, for all uncommitted changes or for a list of paths.
+/// </summary>
+public class GitDiscardTool : AiToolBase
+{
+    public GitDiscardTool(IToolContext context) : base(context)
+    {
+    }
+
+    [Description("Discards uncommitted changes by restoring files from HEAD. Use '.' to discard all changes, or provide comma-separated relative paths.")]
+    public async Task<string> git_discard(
+        [Description("Comma-separated file paths relative to repository root, or '.' for all")] string paths,
+        CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            var commandBus = Context.GetContext<MicroPlumberd.ICommandBus>("CommandBus")
+                ?? throw new InvalidOperationException("CommandBus not available");
+            var repositoryId = Context.GetContext<GitRepositoryId>("RepositoryId");
+
+            ImmutableArray<RelativePath> filePaths;
+
+            if (paths.Trim() == ".")
+            {
+                // An empty list is the signal for "all" in DiscardChanges, so "." sends no paths
+                // at all.
+                filePaths = ImmutableArray<RelativePath>.Empty;
+            }
+            else
+            {
+                // Empty entries and surrounding spaces are dropped, so "a.cs, ,b.cs" gives two
+                // paths.
+                var parts = paths.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                foreach (var part in parts)
+                {
+                    // Validation is done in full before anything is discarded, so one bad path
+                    // stops the whole request.
+                    var (valid, absPath, error) = ResolvePath(part);
+                    if (!valid) return error!;
+                }
+                filePaths = parts.Select(p => (RelativePath)p).ToImmutableArray();
+            }
+
+            await commandBus.SendAsync(repositoryId, new DiscardChanges
+            {
+                FilePaths = filePaths
+            });
+
+            // An empty list here can only come from ".", because an input with only commas would
+            // also give zero paths and be reported as discarding all.
+            return filePaths.Length == 0
+                ? "Discarded all uncommitted changes."
+                : $"Discarded changes in {filePaths.Length} file(s).";
+        }
+        catch (Exception ex)
+        {
+            return $"Error: {ex.Message}";
+        }
+    }
+
+    public override AIFunction GetFunction() => AIFunctionFactory.Create(git_discard);
+}

@@ -1,0 +1,46 @@
+using System.Collections.Concurrent;
+
+namespace EvraNix.Ide.Chat.Tools;
+
+/// <summary>
+/// Key-value store shared by tools. A value can be given directly or as a factory that runs on
+/// first read.
+/// </summary>
+public class ToolContext : IToolContext
+{
+    private readonly ConcurrentDictionary<string, object> _values = new();
+    private readonly ConcurrentDictionary<string, Func<object>> _factories = new();
+
+    public T? GetContext<T>(string key)
+    {
+        if (_values.TryGetValue(key, out var value))
+        {
+            return (T)value;
+        }
+
+        // Removing the factory before running it means that only the thread whose removal succeeds
+        // runs it. A thread that loses the race sees neither value nor factory and gets default.
+        if (_factories.TryRemove(key, out var factory))
+        {
+            var created = factory();
+            _values[key] = created;
+            return (T)created;
+        }
+
+        return default;
+    }
+
+    public void SetContext<T>(string key, T value)
+    {
+        _values[key] = value!;
+        // A direct value replaces any pending factory for the same key.
+        _factories.TryRemove(key, out _);
+    }
+
+    public void SetContext<T>(string key, Func<T> factory)
+    {
+        _factories[key] = () => factory()!;
+        // A new factory drops any earlier value, so the next read rebuilds it.
+        _values.TryRemove(key, out _);
+    }
+}

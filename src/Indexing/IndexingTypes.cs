@@ -1,0 +1,1 @@
+namespace EvraNix.Ide.Indexing;
