@@ -79,7 +79,7 @@ public static class ServiceCollectionExtensions
             // consumers must check for it instead of expecting an exception.
             if (string.IsNullOrEmpty(options.ApiKey)) return null!;
 
-            return new AnthropicClient { ApiKey = options.ApiKey }
+            return new AnthropicClient { ApiKey = options.ApiKey, BaseUrl = options.BaseUrl }
                 .AsIChatClient(options.Model);
         });
 

@@ -1,7 +1,6 @@
 using MicroPlumberd;
 using MicroPlumberd.Services;
 using EvraNix.Ide.Repositories;
-using MicroPlumberd.Api;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace EvraNix.Ide.Chat;

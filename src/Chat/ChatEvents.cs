@@ -57,6 +57,17 @@ public record ChatResponseChunk
     public DateTime ReceivedAt { get; init; }
 }
 
+[OutputStream("Conversation")]
+public record ChatResponseCompleted
+{
+    public Guid Id { get; init; } = Guid.NewGuid();
+    public Guid ResponseId { get; init; }
+    public string FullContent { get; init; } = string.Empty;
+    public int InputTokens { get; init; }
+    public int OutputTokens { get; init; }
+    public DateTime CompletedAt { get; init; }
+}
+
 public record CancelChatInteractions
 {
     public Guid Id { get; init; } = Guid.NewGuid();

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Channels;
-using KurrentDB.Client;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -461,7 +460,7 @@ public class ChatProcessor :
             // Assistant.
             foreach (var msg in session.Messages.Where(m => m.Status == ChatMessageStatus.Completed))
             {
-                var role = msg.Role == EvraNix.Ide.Teams.TextRole.User
+                var role = msg.Role == ChatMessageRole.User
                     ? ChatRole.User
                     : ChatRole.Assistant;
                 messages.Add(new Microsoft.Extensions.AI.ChatMessage(role, msg.Content));
@@ -620,7 +619,7 @@ public class ChatProcessor :
             // characters plus "...", so a 250-character message becomes 203 characters.
             foreach (var msg in session.Messages.Take(10)) // First 10 messages max
             {
-                var role = msg.Role == EvraNix.Ide.Teams.TextRole.User ? "User" : "Assistant";
+                var role = msg.Role == ChatMessageRole.User ? "User" : "Assistant";
                 var truncatedContent = msg.Content.Length > 200
                     ? msg.Content.Substring(0, 200) + "..."
                     : msg.Content;

@@ -8,22 +8,6 @@ using EvraNix.Observable;
 namespace EvraNix.Ide.Chat;
 
 /// <summary>
-/// Read model for chat sessions per repository.
-/// </summary>
-public interface IChatReadModel
-{
-    /// <summary>
-    /// Gets a chat session by ChatId.
-    /// </summary>
-    ChatSession? GetSession(ChatId chatId);
-
-    /// <summary>
-    /// Gets all chat sessions for a repository.
-    /// </summary>
-    ObservableCollection<ChatSession> GetSessionsForRepository(GitRepositoryId repositoryId);
-}
-
-/// <summary>
 /// In-memory read model that projects chat events into ObservableCollections.
 /// </summary>
 [EventHandler]
@@ -255,4 +239,40 @@ public partial class ChatReadModel : INotifyPropertyChanged, IChatReadModel
         session.IsProcessing = false;
         session.CurrentResponseId = null;
     }
+}
+
+public partial class ChatReadModel : IEventHandler, ITypeRegister
+{
+    Task IEventHandler.Handle(Metadata m, object ev) => Given(m, ev);
+
+    public async Task Given(Metadata m, object ev)
+    {
+        switch (ev)
+        {
+            case ChatSessionStarted e: await Given(m, e); break;
+            case ChatMessageSent e: await Given(m, e); break;
+            case ChatResponseStarted e: await Given(m, e); break;
+            case ChatResponseChunk e: await Given(m, e); break;
+            case ChatResponseCompleted e: await Given(m, e); break;
+            case ChatResponseFailed e: await Given(m, e); break;
+            case ChatSessionCleared e: await Given(m, e); break;
+            case ChatRenamed e: await Given(m, e); break;
+            case ChatToolUsed e: await Given(m, e); break;
+            case ChatInteractionsCanceled e: await Given(m, e); break;
+            default: throw new ArgumentException("Unknown event type", ev.GetType().Name);
+        }
+    }
+
+    static IEnumerable<Type> ITypeRegister.Types => [
+        typeof(ChatSessionStarted),
+        typeof(ChatMessageSent),
+        typeof(ChatResponseStarted),
+        typeof(ChatResponseChunk),
+        typeof(ChatResponseCompleted),
+        typeof(ChatResponseFailed),
+        typeof(ChatSessionCleared),
+        typeof(ChatRenamed),
+        typeof(ChatToolUsed),
+        typeof(ChatInteractionsCanceled),
+    ];
 }

@@ -2,16 +2,9 @@ using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Threading.Channels;
 using System.Text.Json.Serialization;
-using JsonParsableConverter;
 using MicroPlumberd;
 using EvraNix.Build.DotNet;
 using EvraNix.FileSystem;
-using EvraNix.FileSystem.Services.AgenticChat;
-using EvraNix.FileSystem.Services.AgenticChat.Events;
-using EvraNix.FileSystem.Services.AgenticChat.Events.TypeProviders;
-using EvraNix.FileSystem.Services.Selection;
-using EvraNix.Ide.AgentPrompts;
-using EvraNix.Ide.Services;
 using EvraNix.Observable;
 
 namespace EvraNix.Ide.Chat;

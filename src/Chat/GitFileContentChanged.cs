@@ -5,7 +5,7 @@ namespace EvraNix.Ide.Chat;
 public class GitFileContentChanged
 {
     /// <summary>
-    /// Defaults to null despite the non-nullable type, so creators must set Path.
+    /// Left unset, this is the default GitPath, so creators must set Path.
     /// </summary>
-    public GitPath Path { get; init; } = null!;
+    public GitPath Path { get; init; }
 }

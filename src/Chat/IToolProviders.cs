@@ -1,9 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using EvraNix.Ide.Files;
 using EvraNix.Ide.Git;
-using EvraNix.Ide.PostgreSql;
 
 namespace EvraNix.Ide.Chat;
 

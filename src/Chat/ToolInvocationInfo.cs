@@ -1,6 +1,4 @@
-using JsonParsableConverter;
 using MicroPlumberd;
-using MicroPlumberd.CommandBus;
 using MicroPlumberd.Services;
 using Microsoft.Extensions.AI;
 using System.Collections.Immutable;

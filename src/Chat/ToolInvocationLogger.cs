@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Diagnostics;
 using MicroPlumberd;
-using MicroPlumberd.Api;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.AI;
 

@@ -4,11 +4,9 @@ using System.Collections.Immutable;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using KurrentDB.Client;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging;
 using MicroPlumberd;
-using MicroPlumberd.Api;
 using EvraNix.Ide.Chat.Tools;
 
 namespace EvraNix.Ide.Chat;

@@ -165,3 +165,20 @@ public partial class GitRepositoryAggregate : AggregateBase<GitRepositoryId, Git
 
     }
 }
+
+public partial class GitRepositoryAggregate
+{
+    protected override RepositoryState Apply(RepositoryState state, object ev) => ev switch
+    {
+        RepositoryCloned e => Given(state, e),
+        RepositoryFetched e => Given(state, e),
+        RepositoryCheckedOut e => Given(state, e),
+        RepositoryErrorOccurred e => Given(state, e),
+        RepositoryCredentialsUpdated e => Given(state, e),
+        RepositoryRenamed e => Given(state, e),
+        RepositoryDeleted e => Given(state, e),
+        LocalRepositoryRegistered e => Given(state, e),
+        RepositoryCreated e => Given(state, e),
+        _ => throw new ArgumentException("Unknown event type", ev.GetType().Name)
+    };
+}

@@ -1,5 +1,4 @@
 using MicroPlumberd;
-using MicroPlumberd.Api;
 using MicroPlumberd.Services;
 using EvraNix.FileSystem;
 using EvraNix.Ide.Git;
@@ -8,6 +7,7 @@ using System;
 using System.Threading.Tasks;
 using EvraNix.EventAggregator;
 using EvraNix.Ide.Chat;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace EvraNix.Ide.Repositories;
 
@@ -419,4 +419,186 @@ public partial class RepositoryCommandHandler(
 
         NotifyFileChanges(id, affectedPaths);
     }
+}
+
+public partial class RepositoryCommandHandler : IServiceTypeRegister, ICommandHandler,
+    ICommandHandler<GitRepositoryId, CloneRepository>,
+    ICommandHandler<GitRepositoryId, FetchRepository>,
+    ICommandHandler<GitRepositoryId, CheckoutRepository>,
+    ICommandHandler<GitRepositoryId, UpdateRepositoryCredentials>,
+    ICommandHandler<GitRepositoryId, RenameRepository>,
+    ICommandHandler<GitRepositoryId, DeleteRepository>,
+    ICommandHandler<GitRepositoryId, CreateRepository>,
+    ICommandHandler<GitRepositoryId, RegisterLocalRepository>,
+    ICommandHandler<GitRepositoryId, StageFiles>,
+    ICommandHandler<GitRepositoryId, UnstageFiles>,
+    ICommandHandler<GitRepositoryId, CommitChanges>,
+    ICommandHandler<GitRepositoryId, PushCommits>,
+    ICommandHandler<GitRepositoryId, RevertCommit>,
+    ICommandHandler<GitRepositoryId, DiscardChanges>
+{
+    async Task<object?> ICommandHandler<GitRepositoryId, CloneRepository>.Execute(GitRepositoryId id, CloneRepository cmd)
+    {
+        await Handle(id, cmd);
+        return null;
+    }
+
+    async Task<object?> ICommandHandler<GitRepositoryId, FetchRepository>.Execute(GitRepositoryId id, FetchRepository cmd)
+    {
+        await Handle(id, cmd);
+        return null;
+    }
+
+    async Task<object?> ICommandHandler<GitRepositoryId, CheckoutRepository>.Execute(GitRepositoryId id, CheckoutRepository cmd)
+    {
+        await Handle(id, cmd);
+        return null;
+    }
+
+    async Task<object?> ICommandHandler<GitRepositoryId, UpdateRepositoryCredentials>.Execute(GitRepositoryId id, UpdateRepositoryCredentials cmd)
+    {
+        await Handle(id, cmd);
+        return null;
+    }
+
+    async Task<object?> ICommandHandler<GitRepositoryId, RenameRepository>.Execute(GitRepositoryId id, RenameRepository cmd)
+    {
+        await Handle(id, cmd);
+        return null;
+    }
+
+    async Task<object?> ICommandHandler<GitRepositoryId, DeleteRepository>.Execute(GitRepositoryId id, DeleteRepository cmd)
+    {
+        await Handle(id, cmd);
+        return null;
+    }
+
+    async Task<object?> ICommandHandler<GitRepositoryId, CreateRepository>.Execute(GitRepositoryId id, CreateRepository cmd)
+    {
+        await Handle(id, cmd);
+        return null;
+    }
+
+    async Task<object?> ICommandHandler<GitRepositoryId, RegisterLocalRepository>.Execute(GitRepositoryId id, RegisterLocalRepository cmd)
+    {
+        await Handle(id, cmd);
+        return null;
+    }
+
+    async Task<object?> ICommandHandler<GitRepositoryId, StageFiles>.Execute(GitRepositoryId id, StageFiles cmd)
+    {
+        await Handle(id, cmd);
+        return null;
+    }
+
+    async Task<object?> ICommandHandler<GitRepositoryId, UnstageFiles>.Execute(GitRepositoryId id, UnstageFiles cmd)
+    {
+        await Handle(id, cmd);
+        return null;
+    }
+
+    async Task<object?> ICommandHandler<GitRepositoryId, CommitChanges>.Execute(GitRepositoryId id, CommitChanges cmd)
+    {
+        await Handle(id, cmd);
+        return null;
+    }
+
+    async Task<object?> ICommandHandler<GitRepositoryId, PushCommits>.Execute(GitRepositoryId id, PushCommits cmd)
+    {
+        await Handle(id, cmd);
+        return null;
+    }
+
+    async Task<object?> ICommandHandler<GitRepositoryId, RevertCommit>.Execute(GitRepositoryId id, RevertCommit cmd)
+    {
+        await Handle(id, cmd);
+        return null;
+    }
+
+    async Task<object?> ICommandHandler<GitRepositoryId, DiscardChanges>.Execute(GitRepositoryId id, DiscardChanges cmd)
+    {
+        await Handle(id, cmd);
+        return null;
+    }
+
+    /// <summary>
+    /// Commands of any other type are ignored and yield null rather than throwing.
+    /// </summary>
+    public async Task<object?> Execute(string id, object command)
+    {
+        return command switch
+        {
+            CloneRepository c => await ((ICommandHandler<CloneRepository>)this).Execute(id, c),
+            FetchRepository c => await ((ICommandHandler<FetchRepository>)this).Execute(id, c),
+            CheckoutRepository c => await ((ICommandHandler<CheckoutRepository>)this).Execute(id, c),
+            UpdateRepositoryCredentials c => await ((ICommandHandler<UpdateRepositoryCredentials>)this).Execute(id, c),
+            RenameRepository c => await ((ICommandHandler<RenameRepository>)this).Execute(id, c),
+            DeleteRepository c => await ((ICommandHandler<DeleteRepository>)this).Execute(id, c),
+            CreateRepository c => await ((ICommandHandler<CreateRepository>)this).Execute(id, c),
+            RegisterLocalRepository c => await ((ICommandHandler<RegisterLocalRepository>)this).Execute(id, c),
+            StageFiles c => await ((ICommandHandler<StageFiles>)this).Execute(id, c),
+            UnstageFiles c => await ((ICommandHandler<UnstageFiles>)this).Execute(id, c),
+            CommitChanges c => await ((ICommandHandler<CommitChanges>)this).Execute(id, c),
+            PushCommits c => await ((ICommandHandler<PushCommits>)this).Execute(id, c),
+            RevertCommit c => await ((ICommandHandler<RevertCommit>)this).Execute(id, c),
+            DiscardChanges c => await ((ICommandHandler<DiscardChanges>)this).Execute(id, c),
+            _ => null
+        };
+    }
+
+    private static readonly Type[] _commandTypes =
+    [
+        typeof(CloneRepository),
+        typeof(FetchRepository),
+        typeof(CheckoutRepository),
+        typeof(UpdateRepositoryCredentials),
+        typeof(RenameRepository),
+        typeof(DeleteRepository),
+        typeof(CreateRepository),
+        typeof(RegisterLocalRepository),
+        typeof(StageFiles),
+        typeof(UnstageFiles),
+        typeof(CommitChanges),
+        typeof(PushCommits),
+        typeof(RevertCommit),
+        typeof(DiscardChanges)
+    ];
+    private static readonly Type[] _returnTypes = [];
+    private static readonly Type[] _faultTypes = [];
+
+    static IServiceCollection IServiceTypeRegister.RegisterHandlers(IServiceCollection services, bool scoped)
+    {
+        // As in the other handlers: singleton mode shares one instance across every command
+        // interface, and each interface is wrapped by the attribute validator.
+        if (!scoped)
+            services.AddSingleton<RepositoryCommandHandler>();
+        Register<CloneRepository>(services, scoped);
+        Register<FetchRepository>(services, scoped);
+        Register<CheckoutRepository>(services, scoped);
+        Register<UpdateRepositoryCredentials>(services, scoped);
+        Register<RenameRepository>(services, scoped);
+        Register<DeleteRepository>(services, scoped);
+        Register<CreateRepository>(services, scoped);
+        Register<RegisterLocalRepository>(services, scoped);
+        Register<StageFiles>(services, scoped);
+        Register<UnstageFiles>(services, scoped);
+        Register<CommitChanges>(services, scoped);
+        Register<PushCommits>(services, scoped);
+        Register<RevertCommit>(services, scoped);
+        Register<DiscardChanges>(services, scoped);
+        return services;
+    }
+
+    private static void Register<TCommand>(IServiceCollection services, bool scoped) where TCommand : notnull
+    {
+        if (scoped)
+            services.AddScoped<ICommandHandler<TCommand>>(sp => (ICommandHandler<TCommand>)ActivatorUtilities.CreateInstance<RepositoryCommandHandler>(sp));
+        else
+            services.AddSingleton<ICommandHandler<TCommand>>(sp => (ICommandHandler<TCommand>)sp.GetRequiredService<RepositoryCommandHandler>());
+        services.Decorate<ICommandHandler<TCommand>, CommandHandlerAttributeValidator<TCommand>>();
+    }
+
+    static IEnumerable<Type> IServiceTypeRegister.CommandTypes => _commandTypes;
+    static IEnumerable<Type> IServiceTypeRegister.ReturnTypes => _returnTypes;
+    static IEnumerable<Type> IServiceTypeRegister.FaultTypes => _faultTypes;
 }

@@ -1,5 +1,4 @@
 using System;
-using JsonParsableConverter;
 using MicroPlumberd;
 using EvraNix.Ide.Git;
 

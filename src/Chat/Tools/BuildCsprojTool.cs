@@ -28,7 +28,7 @@ public class BuildCsprojTool : AiToolBase
         if (!fs.FileExists(gitPath))
             return $"Error: File not found: {path}";
 
-        var (_, projectPath) = ResolvePath(path);
+        var (_, projectPath, _) = ResolvePath(path);
 
         // --no-restore means a project with missing or changed packages fails here until
         // restore_csproj has run.

@@ -48,7 +48,7 @@ public class CSharpDiagnosticsTool : AiToolBase
         try
         {
             var content = await gitFs.ReadAllTextAsync(gitPath, cancellationToken);
-            var absolutePath = ResolvePath(path).absPath;
+            var absolutePath = ResolvePath(path).FullPath;
             // The file text is read through the git file system and passed in, so diagnostics
             // reflect the content the tools see rather than whatever the service cached.
             var diagnostics = await langService.GetDiagnosticsAsync((AbsolutePath)absolutePath, content);

@@ -42,7 +42,7 @@ public class CSharpSymbolInfoTool : AiToolBase
             // The agent sends line and column, but the language service expects a character offset
             // into the same content.
             var offset = ComputeOffset(content, line, column);
-            var absolutePath = ResolvePath(path).absPath;
+            var absolutePath = ResolvePath(path).FullPath;
             var hover = await langService.GetHoverAsync((AbsolutePath)absolutePath, content, offset);
 
             if (hover == null)
