@@ -3,9 +3,10 @@ using System.Text.Json.Serialization;
 namespace EvraNix.FileSystem;
 
 /// <summary>
-/// A full, normalised path on this machine.
+/// A full, normalised path on this machine; JSON as a plain string.
 /// </summary>
-public readonly record struct AbsolutePath
+[JsonConverter(typeof(JsonParsableConverter.JsonParsableConverter<AbsolutePath>))]
+public readonly record struct AbsolutePath : IParsable<AbsolutePath>
 {
     private readonly string? _value;
 
@@ -34,6 +35,14 @@ public readonly record struct AbsolutePath
     {
         var relative = Path.GetRelativePath(root, path);
         return relative == "." ? default(RelativePath) : relative.Replace(Path.DirectorySeparatorChar, '/');
+    }
+
+    public static AbsolutePath Parse(string s, IFormatProvider? provider) => (AbsolutePath)s;
+
+    public static bool TryParse(string? s, IFormatProvider? provider, out AbsolutePath result)
+    {
+        result = s is null ? default : (AbsolutePath)s;
+        return s is not null;
     }
 
     public override string ToString() => _value ?? string.Empty;

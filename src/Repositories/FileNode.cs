@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Text.Json.Serialization;
 using EvraNix.Ide.Git;
 using EvraNix.Observable;
 
@@ -37,6 +38,7 @@ public class FileNode : INotifyPropertyChanged
         set => SetField(ref _childrenLoaded, value);
     }
 
+    [JsonIgnore]
     public FileNode? Parent { get; init; }
 
     public ObservableCollection<FileNode> Children { get; } = new();
