@@ -207,7 +207,7 @@ public class GitOperations : IGitOperations
                 var remoteBranches = repo.Branches
                     .Where(b => b.IsRemote && b.FriendlyName.StartsWith("origin/"))
                     .Select(b => b.FriendlyName.Replace("origin/", ""))
-                    .Where(name => !localBranches.Contains(name))
+                    .Where(name => name != "HEAD" && !localBranches.Contains(name))
                     .ToList();
 
                 localBranches.AddRange(remoteBranches);
