@@ -69,9 +69,9 @@ public partial class ChatReadModel : INotifyPropertyChanged, IChatReadModel
         session.Branch = ev.Branch;
         session.CommitHash = ev.CommitHash;
         session.StartedAt = ev.StartedAt;
-        // Adds without checking, so handling this event twice for one chat lists the session
-        // twice.
-        GetSessionsForRepository(ev.RepositoryId).Add(session);
+        // A chat started again after ChatSessionCleared keeps its one place in the list.
+        var sessions = GetSessionsForRepository(ev.RepositoryId);
+        if (!sessions.Contains(session)) sessions.Add(session);
         OnPropertyChanged(nameof(Count));
     }
 
