@@ -15,6 +15,7 @@ using EvraNix.Ide.Chat;
 using EvraNix.Ide.Chat.Tools;
 using EvraNix.Ide.Git;
 using EvraNix.Ide.Indexing;
+using EvraNix.Ide.Intellisense;
 using EvraNix.Ide.Repositories;
 using EvraNix.Ide.Security;
 
@@ -112,6 +113,7 @@ public static class ServiceCollectionExtensions
                 .Register<GitRevertTool>()
                 .Register<GitDiscardTool>());
 
+        services.AddSingleton<ICSharpLanguageService, CSharpLanguageService>();
         services.AddSingleton<ToolInvoker>();
         services.AddSingleton<IToolInvoker>(sp => sp.GetRequiredService<ToolInvoker>());
         // ChatProcessor stays resolvable in every mode. Only the subscription and the hosted
