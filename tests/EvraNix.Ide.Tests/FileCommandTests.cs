@@ -31,7 +31,7 @@ public class FileCommandTests
         Assert.Equal("hello", File.ReadAllText(Path.Combine(path, "src", "deep", "new.txt")));
         Assert.Equal("", File.ReadAllText(Path.Combine(path, "src", "empty.txt")));
         Assert.True(Directory.Exists(Path.Combine(path, "docs")));
-        await TestGit.Until(() => tree.Io.FindByPath("src/deep/new.txt") != null
+        await Poll.Until(() => tree.Io.FindByPath("src/deep/new.txt") != null
             && tree.Io.FindByPath("src/empty.txt") is { IsDirectory: false }
             && tree.Io.FindByPath("docs") is { IsDirectory: true });
         Assert.Equal(["docs", "src"], tree.Io.RootNodes.Select(n => n.Name));
@@ -48,16 +48,16 @@ public class FileCommandTests
         await host.Send(id, new RenameFileOrDirectory { OldRelativePath = "src/old.txt", NewRelativePath = "src/renamed.txt" });
         Assert.False(File.Exists(Path.Combine(path, "src", "old.txt")));
         Assert.Equal("old", File.ReadAllText(Path.Combine(path, "src", "renamed.txt")));
-        await TestGit.Until(() => tree.Io.FindByPath("src/old.txt") == null && tree.Io.FindByPath("src/renamed.txt") != null);
+        await Poll.Until(() => tree.Io.FindByPath("src/old.txt") == null && tree.Io.FindByPath("src/renamed.txt") != null);
 
         await host.Send(id, new DeleteFile { RelativePath = "src/renamed.txt" });
         Assert.False(File.Exists(Path.Combine(path, "src", "renamed.txt")));
-        await TestGit.Until(() => tree.Io.FindByPath("src/renamed.txt") == null);
+        await Poll.Until(() => tree.Io.FindByPath("src/renamed.txt") == null);
 
         File.WriteAllText(Path.Combine(path, "src", "left.txt"), "x");
         await host.Send(id, new DeleteDirectory { RelativePath = "src" });
         Assert.False(Directory.Exists(Path.Combine(path, "src")));
-        await TestGit.Until(() => tree.Io.RootNodes.Count == 0);
+        await Poll.Until(() => tree.Io.RootNodes.Count == 0);
     }
 
     [Fact]

@@ -122,7 +122,7 @@ public class RepositoryTests
         using var server = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { serve, served, port.ToString() } })!;
         try
         {
-            await TestGit.Until(() =>
+            await Poll.Until(() =>
             {
                 try { using var client = new TcpClient("127.0.0.1", port); return true; }
                 catch (SocketException) { return false; }

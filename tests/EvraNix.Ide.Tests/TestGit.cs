@@ -45,14 +45,4 @@ internal static class TestGit
         Run(dir, "commit", "-q", "-m", message);
         return Run(dir, "rev-parse", "HEAD");
     }
-
-    public static async Task Until(Func<bool> condition)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "Timed out waiting");
-            await Task.Delay(20);
-        }
-    }
 }
