@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace EvraNix.Ide.Tests;
 
-/// <summary>Git command line for test set-up, and a bounded wait for background work.</summary>
+/// <summary>Git command line for test set-up.</summary>
 internal static class TestGit
 {
     public static string Run(string dir, params string[] args)
