@@ -333,7 +333,7 @@ public class ChatProcessor :
                 session.RepositoryId, workItem.AttachedFilePaths);
 
             // Build conversation messages (with attached files in current message)
-            var messages = BuildChatMessages(workItem.ChatId, workItem.Content, repoContext);
+            var messages = BuildChatMessages(workItem.ChatId, workItem.MessageId, workItem.Content, repoContext);
 
             // Get tools for this chat
             var context = GetOrCreateToolContext(workItem.ChatId, session.RepositoryId);
@@ -439,7 +439,7 @@ public class ChatProcessor :
     }
 
     private IList<Microsoft.Extensions.AI.ChatMessage> BuildChatMessages(
-        ChatId chatId, string currentMessage, string repositoryContext)
+        ChatId chatId, Guid currentMessageId, string currentMessage, string repositoryContext)
     {
         var messages = new List<Microsoft.Extensions.AI.ChatMessage>();
         // A per-session override wins over the configured default prompt.
@@ -456,9 +456,10 @@ public class ChatProcessor :
         var session = _chatReadModel.GetSession(chatId);
         if (session != null)
         {
-            // Only completed messages form the history. Every role other than User is sent as
-            // Assistant.
-            foreach (var msg in session.Messages.Where(m => m.Status == ChatMessageStatus.Completed))
+            // Only completed messages stored before the current one form the history. Every role
+            // other than User is sent as Assistant.
+            foreach (var msg in session.Messages.TakeWhile(m => m.MessageId != currentMessageId)
+                         .Where(m => m.Status == ChatMessageStatus.Completed))
             {
                 var role = msg.Role == ChatMessageRole.User
                     ? ChatRole.User

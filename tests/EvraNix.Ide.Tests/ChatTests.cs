@@ -101,6 +101,32 @@ public class ChatProcessorTests
     }
 
     [Fact]
+    public async Task History_HoldsMessagesBeforeCurrentOne_CurrentSentOnce()
+    {
+        await using var host = await StartAsync();
+        var repo = await host.CreateRepositoryAsync("alpha");
+        var chat = ChatId.New();
+        var session = host.Get<ChatReadModel>().GetSession(chat)!;
+
+        await host.Send(chat, new SendChatMessage { RepositoryId = repo, Content = "one" });
+        var reply = await Reply(session);
+        await host.Send(chat, new SendChatMessage { RepositoryId = repo, Content = "two" });
+        await Reply(session, reply.MessageId);
+        // While another chat's reply holds the queue, "four" is stored after "three", before "three" is answered.
+        var other = ChatId.New();
+        await host.Send(other, new SendChatMessage { RepositoryId = repo, Content = "hang" });
+        await Poll.Until(() => _model.Requests.Count == 3);
+        await host.Send(chat, new SendChatMessage { RepositoryId = repo, Content = "three" });
+        await host.Send(chat, new SendChatMessage { RepositoryId = repo, Content = "four" });
+        await host.Send(other, new CancelChatInteractions());
+        await Poll.Until(() => _model.Requests.Count == 5);
+
+        Assert.Equal([ChatRole.System, ChatRole.User, ChatRole.Assistant, ChatRole.User], _model.Requests[1].Select(m => m.Role));
+        Assert.Equal(["one", "You said: one", "two"], _model.Requests[1].Skip(1).Select(m => m.Text));
+        Assert.Equal(["one", "You said: one", "two", "You said: two", "three"], _model.Requests[3].Skip(1).Select(m => m.Text));
+    }
+
+    [Fact]
     public async Task AttachedFiles_ReachSystemPrompt()
     {
         await using var host = await StartAsync();
