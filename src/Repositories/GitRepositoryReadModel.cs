@@ -206,8 +206,9 @@ public class GitRepositoryReadModel : IGitRepositoryReadModel, IEventHandler, IT
         var entity = GetOrCreate(id);
         entity.Name = ev.Name;
         // Unlike the other handlers, the path is built from RelativePath rather than from the
-        // name.
-        entity.LocalPath = _storageSettings.GetRepositoryPath(ev.RelativePath);
+        // name, in the first root that holds that folder, else in the default root.
+        entity.LocalPath = _storageSettings.BaseDirectories.Select(root => root + ev.RelativePath)
+            .FirstOrDefault(path => Directory.Exists(path), _storageSettings.GetRepositoryPath(ev.RelativePath));
         entity.Status = GitRepoStatus.Local;  // Mark as local repo (no remote)
         entity.RepositoryUrl = string.Empty;  // No remote URL for local repos
         entity.ErrorMessage = null;

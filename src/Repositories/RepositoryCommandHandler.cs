@@ -212,8 +212,10 @@ public partial class RepositoryCommandHandler(
 
     public async Task Handle(GitRepositoryId id, RegisterLocalRepository cmd)
     {
-        // Only the directory's existence is checked; it does not have to be a Git repository.
-        var fullPath = _storageSettings.GetRepositoryPath((string)cmd.RelativePath);
+        // Only the directory's existence is checked; it does not have to be a Git repository. The
+        // first root holding it wins; with none, the default root's path is refused below.
+        var fullPath = _storageSettings.BaseDirectories.Select(root => root + cmd.RelativePath)
+            .FirstOrDefault(path => Directory.Exists(path), _storageSettings.GetRepositoryPath((string)cmd.RelativePath));
 
         if (!Directory.Exists(fullPath))
         {

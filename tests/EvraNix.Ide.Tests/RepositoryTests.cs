@@ -78,6 +78,23 @@ public class RepositoryTests
     }
 
     [Fact]
+    public async Task RegisterLocalRepository_FindsFolderUnderSecondRoot()
+    {
+        var roots = Directory.CreateTempSubdirectory("evranix-roots-").FullName;
+        Directory.CreateDirectory(Path.Combine(roots, "two", "other"));
+        await using var host = await IdeTestHost.StartAsync(new()
+        {
+            [IdeConfigurationExtensions.RepositoryStoragePathsKey] = $"{Path.Combine(roots, "one")};{Path.Combine(roots, "two")}"
+        });
+
+        var id = GitRepositoryId.New();
+        await host.Send(id, new RegisterLocalRepository { Name = "other", RelativePath = "other" });
+
+        Assert.Equal(Path.Combine(roots, "two", "other"), (string?)host.Get<GitRepositoryReadModel>().GetById(id)?.LocalPath);
+        Directory.Delete(roots, recursive: true);
+    }
+
+    [Fact]
     public async Task SecondAggregateWithTheSameId_IsRefused()
     {
         await using var host = await IdeTestHost.StartAsync();
