@@ -18,4 +18,8 @@ public interface IRepositoryStorageSettings
     /// Existing repos in other roots are resolved via the read model — this method
     /// is only the right answer for a yet-to-be-listed repo.</summary>
     AbsolutePath GetRepositoryPath(string repositoryName);
+
+    /// <summary>Full local path of a folder given relative to the roots: in the first root that
+    /// holds it, else in the default root.</summary>
+    AbsolutePath FindRepositoryPath(RelativePath relativePath);
 }

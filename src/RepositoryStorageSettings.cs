@@ -22,4 +22,8 @@ public class RepositoryStorageSettings : IRepositoryStorageSettings
     public IReadOnlyList<AbsolutePath> BaseDirectories { get; }
 
     public AbsolutePath GetRepositoryPath(string repositoryName) => BaseDirectory + (RelativePath)repositoryName;
+
+    public AbsolutePath FindRepositoryPath(RelativePath relativePath) => BaseDirectories
+        .Select(root => root + relativePath)
+        .FirstOrDefault(path => Directory.Exists(path), GetRepositoryPath(relativePath));
 }

@@ -207,8 +207,7 @@ public class GitRepositoryReadModel : IGitRepositoryReadModel, IEventHandler, IT
         entity.Name = ev.Name;
         // Unlike the other handlers, the path is built from RelativePath rather than from the
         // name, in the first root that holds that folder, else in the default root.
-        entity.LocalPath = _storageSettings.BaseDirectories.Select(root => root + ev.RelativePath)
-            .FirstOrDefault(path => Directory.Exists(path), _storageSettings.GetRepositoryPath(ev.RelativePath));
+        entity.LocalPath = _storageSettings.FindRepositoryPath(ev.RelativePath);
         entity.Status = GitRepoStatus.Local;  // Mark as local repo (no remote)
         entity.RepositoryUrl = string.Empty;  // No remote URL for local repos
         entity.ErrorMessage = null;

@@ -214,8 +214,7 @@ public partial class RepositoryCommandHandler(
     {
         // Only the directory's existence is checked; it does not have to be a Git repository. The
         // first root holding it wins; with none, the default root's path is refused below.
-        var fullPath = _storageSettings.BaseDirectories.Select(root => root + cmd.RelativePath)
-            .FirstOrDefault(path => Directory.Exists(path), _storageSettings.GetRepositoryPath((string)cmd.RelativePath));
+        var fullPath = _storageSettings.FindRepositoryPath(cmd.RelativePath);
 
         if (!Directory.Exists(fullPath))
         {
