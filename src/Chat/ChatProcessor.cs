@@ -272,15 +272,22 @@ public class ChatProcessor :
                     continue;
                 }
 
-                // Process sequentially
-                await ProcessWorkItemAsync(workItem, shutdownToken);
+                // Process sequentially. An item that throws is logged and the queue goes on to the
+                // next one.
+                try
+                {
+                    await ProcessWorkItemAsync(workItem, shutdownToken);
+                }
+                catch (Exception ex) when (!shutdownToken.IsCancellationRequested)
+                {
+                    _logger.LogError(ex, "Error processing chat work item {MessageId}", workItem.MessageId);
+                }
             }
         }
         catch (OperationCanceledException) when (shutdownToken.IsCancellationRequested)
         {
             // Only cancellation from the shutdown token counts as a normal stop. Any other
-            // exception ends the loop and is logged, and after that no further items are
-            // processed.
+            // exception from reading the queue ends the loop and is logged.
             _logger.LogInformation("Chat processor queue shutting down");
         }
         catch (Exception ex)
@@ -347,10 +354,11 @@ public class ChatProcessor :
             // Auto-rename chat after 5 user messages
             await TryAutoRenameChatAsync(workItem.ChatId, cts.Token);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cts?.IsCancellationRequested == true)
         {
             // Cancellation, whether from the user or from shutdown, ends the reply with no
-            // completed or failed event after ChatResponseStarted.
+            // completed or failed event after ChatResponseStarted. A cancellation that neither
+            // caused, such as a request timeout, is recorded as a failure below.
             _logger.LogInformation("Response {ResponseId} for chat {ChatId} was cancelled",
                 responseId, workItem.ChatId);
             // Don't emit failed event for cancellation

@@ -97,7 +97,12 @@ public class ChatSession : INotifyPropertyChanged
     public DateTime? StartedAt
     {
         get => _startedAt;
-        set => SetField(ref _startedAt, value);
+        set
+        {
+            // DisplayName falls back to the start time while no name is set.
+            if (SetField(ref _startedAt, value) && _name == null)
+                OnPropertyChanged(nameof(DisplayName));
+        }
     }
 
     public Guid? CurrentResponseId

@@ -155,6 +155,8 @@ public class AiToolTests : IAsyncLifetime
         var tool = new GitDiscardTool(_ctx);
         Write("a.txt", "changed");
         Assert.Equal("Error: Path is outside repository bounds", await tool.git_discard("../a.txt"));
+        Assert.StartsWith("Error: No paths given", await tool.git_discard(" , ,"));
+        Assert.Equal("changed", Read("a.txt"));
         Assert.Equal("Discarded changes in 1 file(s).", await tool.git_discard("a.txt"));
         Assert.Equal("hello from a", Read("a.txt"));
         Write("a.txt", "changed again");
@@ -215,6 +217,21 @@ public class AiToolTests : IAsyncLifetime
         Assert.StartsWith("dotnet restore succeeded (exit 0)", await restore.restore_csproj("lib/Lib.csproj"));
         Assert.StartsWith("dotnet build succeeded (exit 0)", await build.build_csproj("lib/Lib.csproj"));
         Assert.True(File.Exists(Path.Combine(Root, "lib", "bin", "Debug", "net10.0", "Lib.dll")));
+    }
+
+    [Fact]
+    public async Task ToolContext_FactoryKeyReadWhileItRuns_GivesEveryReaderTheValue()
+    {
+        var ctx = new ToolContext();
+        using var entered = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        ctx.SetContext<object>("key", () => { entered.Set(); release.Wait(); return "value"; });
+        var first = Task.Run(() => ctx.GetContext<object>("key"));
+        entered.Wait();
+        var second = Task.Run(() => ctx.GetContext<object>("key"));
+        await Task.WhenAny(second, Task.Delay(500));
+        release.Set();
+        Assert.Equal(["value", "value"], await Task.WhenAll(first, second));
     }
 
     [Fact]

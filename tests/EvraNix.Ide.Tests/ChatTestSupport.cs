@@ -61,7 +61,8 @@ public static class Poll
 }
 
 /// <summary>
-/// Scripted model: "hang" streams one piece and waits to be cancelled; "call NAME {json}" calls a tool;
+/// Scripted model: "hang" streams one piece and waits to be cancelled; "timeout" fails as an HTTP
+/// client timeout does; "call NAME {json}" calls a tool;
 /// a tool result is answered "got: RESULT"; anything else is echoed in three pieces with usage 10/3.
 /// </summary>
 public sealed class ScriptedChatClient : IChatClient
@@ -80,6 +81,8 @@ public sealed class ScriptedChatClient : IChatClient
         else if (call.Success)
             yield return new(ChatRole.Assistant, [new FunctionCallContent("call1", call.Groups[1].Value,
                 JsonSerializer.Deserialize<Dictionary<string, object?>>(call.Groups[2].Value))]);
+        else if (text == "timeout")
+            throw new TaskCanceledException("The request timed out.", new TimeoutException());
         else if (text == "hang")
         {
             yield return new(ChatRole.Assistant, "partial");

@@ -195,6 +195,25 @@ public class ChatProcessorTests
     }
 
     [Fact]
+    public async Task ReplyFailures_AreRecordedAndQueueGoesOn()
+    {
+        var broken = ChatId.New();
+        await using var host = await StartAsync(s => s.Decorate<IPlumberInstance>(inner => new RefusingPlumber(inner, broken)));
+        var repo = await host.CreateRepositoryAsync("alpha");
+        var chat = ChatId.New();
+        var session = host.Get<ChatReadModel>().GetSession(chat)!;
+
+        // The store refuses one chat's reply events, its failure record included.
+        await host.Send(broken, new SendChatMessage { RepositoryId = repo, Content = "hello" });
+        // A backend timeout is no user cancel: the reply is failed.
+        await host.Send(chat, new SendChatMessage { RepositoryId = repo, Content = "timeout" });
+        var failed = await Reply(session);
+        Assert.Equal((ChatMessageStatus.Failed, "The request timed out."), (failed.Status, failed.ErrorMessage));
+        await host.Send(chat, new SendChatMessage { RepositoryId = repo, Content = "again" });
+        Assert.Equal("You said: again", (await Reply(session, failed.MessageId)).Content);
+    }
+
+    [Fact]
     public async Task ClearAndRename_ChangeSession_EmptyNameRefused()
     {
         await using var host = await StartAsync();
@@ -229,6 +248,15 @@ public class ChatProcessorTests
         var session = host.Get<ChatReadModel>().GetSession(chat)!;
         Assert.Equal(("alpha", "hello", false), (session.RepositoryName, Assert.Single(session.Messages).Content, session.IsProcessing));
         Assert.Null(host.Services.GetService<IChatClient>());
+    }
+
+    private sealed class RefusingPlumber(IPlumberInstance inner, ChatId refused) : IPlumberInstance
+    {
+        public Task AppendEvent(object ev, object id) => ev is ChatResponseStarted or ChatResponseFailed && refused.Equals(id)
+            ? throw new IOException("store unavailable") : inner.AppendEvent(ev, id);
+        public Task SaveNew<T>(T aggregate) where T : IAggregate => inner.SaveNew(aggregate);
+        public Task SaveChanges<T>(T aggregate) where T : IAggregate => inner.SaveChanges(aggregate);
+        public Task<T> Get<T>(object id) where T : IAggregate => inner.Get<T>(id);
     }
 
     private sealed class ExplodingTool : IAiTool

@@ -40,6 +40,9 @@ public class GitDiscardTool : AiToolBase
                 // Empty entries and surrounding spaces are dropped, so "a.cs, ,b.cs" gives two
                 // paths.
                 var parts = paths.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                // No path left must not reach DiscardChanges, which reads an empty list as "all".
+                if (parts.Length == 0)
+                    return "Error: No paths given. Use '.' to discard all changes.";
                 foreach (var part in parts)
                 {
                     // Validation is done in full before anything is discarded, so one bad path
@@ -55,8 +58,8 @@ public class GitDiscardTool : AiToolBase
                 FilePaths = filePaths
             });
 
-            // An empty list here can only come from ".", because an input with only commas would
-            // also give zero paths and be reported as discarding all.
+            // An empty list here can only come from ".", because an input with only commas is
+            // refused above.
             return filePaths.Length == 0
                 ? "Discarded all uncommitted changes."
                 : $"Discarded changes in {filePaths.Length} file(s).";

@@ -18,13 +18,11 @@ public class ToolContext : IToolContext
             return (T)value;
         }
 
-        // Removing the factory before running it means that only the thread whose removal succeeds
-        // runs it. A thread that loses the race sees neither value nor factory and gets default.
-        if (_factories.TryRemove(key, out var factory))
+        // The factory stays registered, so a thread that reads the key while another runs it
+        // still finds it; GetOrAdd hands every reader the one value that was stored.
+        if (_factories.TryGetValue(key, out var factory))
         {
-            var created = factory();
-            _values[key] = created;
-            return (T)created;
+            return (T)_values.GetOrAdd(key, _ => factory());
         }
 
         return default;
