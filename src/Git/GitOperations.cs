@@ -206,7 +206,7 @@ public class GitOperations : IGitOperations
                 // that already exist locally are dropped, so each branch appears once.
                 var remoteBranches = repo.Branches
                     .Where(b => b.IsRemote && b.FriendlyName.StartsWith("origin/"))
-                    .Select(b => b.FriendlyName.Replace("origin/", ""))
+                    .Select(b => b.FriendlyName.Substring("origin/".Length))
                     .Where(name => name != "HEAD" && !localBranches.Contains(name))
                     .ToList();
 
@@ -372,18 +372,18 @@ public class GitOperations : IGitOperations
                 var fileStatuses = new Dictionary<string, GitFileStatus>();
                 foreach (var entry in status)
                 {
-                    // This switch compares whole state values, not single flags. An entry with
-                    // combined flags, such as one modified in both the index and the workdir,
-                    // matches no case and is reported as Unmodified.
+                    // This switch tests single flags, first match wins, because an entry can carry
+                    // several: a file staged as new and then edited is Added, one modified in both
+                    // the index and the workdir is Modified.
                     var fileStatus = entry.State switch
                     {
-                        FileStatus.ModifiedInWorkdir or FileStatus.ModifiedInIndex => GitFileStatus.Modified,
-                        FileStatus.NewInWorkdir => GitFileStatus.Untracked,
-                        FileStatus.NewInIndex => GitFileStatus.Added,
-                        FileStatus.DeletedFromWorkdir or FileStatus.DeletedFromIndex => GitFileStatus.Deleted,
-                        FileStatus.RenamedInWorkdir or FileStatus.RenamedInIndex => GitFileStatus.Renamed,
-                        FileStatus.Ignored => GitFileStatus.Ignored,
-                        FileStatus.Conflicted => GitFileStatus.Conflicted,
+                        var s when (s & FileStatus.Conflicted) != 0 => GitFileStatus.Conflicted,
+                        var s when (s & FileStatus.NewInIndex) != 0 => GitFileStatus.Added,
+                        var s when (s & FileStatus.NewInWorkdir) != 0 => GitFileStatus.Untracked,
+                        var s when (s & (FileStatus.ModifiedInWorkdir | FileStatus.ModifiedInIndex)) != 0 => GitFileStatus.Modified,
+                        var s when (s & (FileStatus.DeletedFromWorkdir | FileStatus.DeletedFromIndex)) != 0 => GitFileStatus.Deleted,
+                        var s when (s & (FileStatus.RenamedInWorkdir | FileStatus.RenamedInIndex)) != 0 => GitFileStatus.Renamed,
+                        var s when (s & FileStatus.Ignored) != 0 => GitFileStatus.Ignored,
                         _ => GitFileStatus.Unmodified
                     };
                     // Status paths use forward slashes relative to the repository root.
@@ -654,11 +654,11 @@ public class GitOperations : IGitOperations
             try
             {
                 _logger.LogInformation("Initializing new repository at {Path}", localPath);
-                Repository.Init(localPath);
+                using var repo = new Repository(Repository.Init(localPath));
                 _logger.LogInformation("Repository initialized at {Path}", localPath);
-                // The branch name "main" and the empty SHA are fixed values. No commit exists yet
-                // after init.
-                return GitOperationResult.Ok(localPath, "main", "");
+                // The branch is the one HEAD names after init (git's configured default). The SHA
+                // is empty because no commit exists yet after init.
+                return GitOperationResult.Ok(localPath, repo.Head.FriendlyName, "");
             }
             catch (Exception ex)
             {

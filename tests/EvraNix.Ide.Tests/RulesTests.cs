@@ -94,6 +94,7 @@ public class RulesTests
         try
         {
             var bare = TestGit.MakeBare(root);
+            TestGit.Run(bare, "branch", "fix/origin/x", "main");
             var work = Path.Combine(root, "work");
             TestGit.Run(root, "clone", "-q", bare, work);
             TestGit.Commit(work, "local", "b.txt", "b");
@@ -103,7 +104,7 @@ public class RulesTests
             var git = new GitOperations(NullLogger<GitOperations>.Instance);
 
             var refs = await git.ListRefsAsync(work);
-            Assert.Equal(["main", "feature"], refs.Branches);
+            Assert.Equal(["main", "feature", "fix/origin/x"], refs.Branches);
             Assert.Equal(["v1"], refs.Tags);
 
             var files = (await git.ListFilesAsync(work)).Files.Select(f => (f.FilePath, f.IsDirectory, f.Status));
@@ -119,6 +120,11 @@ public class RulesTests
             var staged = Assert.Single(changes.StagedChanges);
             Assert.Equal(("src/new.cs", GitFileStatus.Added), (staged.FilePath, staged.Status));
             Assert.Equal(["a.txt", "src/new.cs"], changes.UnstagedChanges.Select(c => c.FilePath).Order());
+            // Staged, then edited again: index and workdir flags together.
+            TestGit.Run(work, "add", "a.txt");
+            File.WriteAllText(Path.Combine(work, "a.txt"), "edited twice");
+            Assert.Equal([("src", GitFileStatus.Unmodified), ("a.txt", GitFileStatus.Modified), ("b.txt", GitFileStatus.Unmodified),
+                ("src/new.cs", GitFileStatus.Added)], (await git.ListFilesAsync(work)).Files.Select(f => (f.FilePath, f.Status)));
 
             Assert.False((await git.ListFilesAsync(root)).Success);
             Assert.Null(await git.GetStatusAsync(root));
