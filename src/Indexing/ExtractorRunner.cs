@@ -75,9 +75,17 @@ public class ExtractorRunner:IExtractorRunner
             proc.BeginOutputReadLine();
             proc.BeginErrorReadLine();
 
-            // A cancelled wait throws OperationCanceledException here; the process itself is not
-            // killed by this code.
-            await proc.WaitForExitAsync(timeout.Token);
+            // A cancelled wait kills the extractor before OperationCanceledException leaves, so
+            // no process outlives its slot in the gate.
+            try
+            {
+                await proc.WaitForExitAsync(timeout.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                proc.Kill(entireProcessTree: true);
+                throw;
+            }
 
             // Any non-zero exit is a failure, and the collected stderr is carried in the exception
             // message.

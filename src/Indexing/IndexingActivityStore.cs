@@ -4,8 +4,9 @@ using System.Collections.Specialized;
 namespace EvraNix.Ide.Indexing;
 
 /// <summary>
-/// Observable, bounded, newest-first feed of indexing activity. Singleton + thread-safe; the Index
-/// Activity monitor binds to <see cref="Items"/>, and the bus handler records into it.
+/// Observable, bounded, newest-first feed of indexing activity. Singleton + thread-safe; the bus
+/// handler records into it, and the Index Activity monitor rereads <see cref="Items"/>, a copy taken
+/// under the lock, on each <see cref="Changed"/>.
 /// </summary>
 public sealed class IndexingActivityStore
 {
@@ -17,7 +18,10 @@ public sealed class IndexingActivityStore
     private readonly object _gate = new();
     private readonly ObservableCollection<IndexingActivity> _items = new();
 
-    public ObservableCollection<IndexingActivity> Items => _items;
+    public ObservableCollection<IndexingActivity> Items
+    {
+        get { lock (_gate) return new(_items); }
+    }
 
     public event NotifyCollectionChangedEventHandler? Changed;
 

@@ -17,8 +17,10 @@ public class IndexingTests
     private static readonly string Extractor = Path.Combine(StubBin, "SymbolExtractor");
 
     private static Task<IdeTestHost> StartAsync(string connectionString, string extractorPath, params string[] priorityNamespaces) =>
-        IdeTestHost.StartAsync(
-            new() { ["PostgreSQL"] = connectionString, ["Indexing:LinuxExtractorPath"] = extractorPath },
+        StartAsync(new() { ["PostgreSQL"] = connectionString, ["Indexing:LinuxExtractorPath"] = extractorPath }, priorityNamespaces);
+
+    private static Task<IdeTestHost> StartAsync(Dictionary<string, string?> settings, params string[] priorityNamespaces) =>
+        IdeTestHost.StartAsync(settings,
             (services, config) =>
             {
                 services.AddSingleton(_ => NpgsqlDataSource.Create(config.GetPostgreSqlConnectionString()));
@@ -92,6 +94,40 @@ public class IndexingTests
         Assert.Contains("Assembly not found", activity.Error);
         Assert.Equal(ex.Message, activity.Error);
         Assert.False(await host.Get<SymbolIndexDb>().IsProjectUpToDateAsync(command.ProjectPath, "h1"));
+    }
+
+    [Fact]
+    public async Task IndexProject_ExtractorPastTimeout_IsKilledAndRecordedAsError()
+    {
+        await using var db = await TestDatabase.CreateAsync();
+        var slow = Path.Combine(Directory.CreateTempSubdirectory("evranix-slow-").FullName, "extractor");
+        File.WriteAllText(slow, "#!/bin/sh\necho $$ > \"$0.pid\"\nexec sleep 60\n");
+        File.SetUnixFileMode(slow, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        await using var host = await StartAsync(new()
+        {
+            ["PostgreSQL"] = db.ConnectionString, ["Indexing:LinuxExtractorPath"] = slow, ["Indexing:TimeoutSeconds"] = "1",
+        });
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => host.Send(new IndexProjectId(Guid.NewGuid()), Command("/x/App.dll", "h1")));
+
+        Assert.Equal(IndexingOutcome.Error, Assert.Single(host.Get<IndexingActivityStore>().Items).Outcome);
+        var pid = File.ReadAllText(slow + ".pid").Trim();
+        await Poll.Until(() => !File.Exists($"/proc/{pid}/stat") || File.ReadAllText($"/proc/{pid}/stat").Split(' ')[2] == "Z", 5);
+    }
+
+    [Fact]
+    public async Task IndexingActivityStore_ItemsReadWhileRecording_AreWhole()
+    {
+        var store = new IndexingActivityStore();
+        var writer = Task.Run(() =>
+        {
+            for (var i = 0; i < 20000; i++)
+                store.Record(new IndexingActivity(DateTimeOffset.UtcNow, $"p{i}.csproj", "linux", IndexingOutcome.NoOp, 0, 0, null));
+        });
+        while (!writer.IsCompleted)
+            Assert.All(store.Items, a => Assert.NotNull(a));
+        await writer;
+        Assert.Equal("p19999.csproj", store.Items[0].ProjectPath);
     }
 
     [Fact]
