@@ -54,13 +54,14 @@ public static class IdeConfigurationExtensions
     /// Used for encrypting/decrypting stored credentials (passwords, PATs).
     /// </summary>
     /// <param name="config">The configuration.</param>
-    /// <returns>The secret string, or the machine name if the configuration key is missing.</returns>
+    /// <returns>The secret string.</returns>
+    /// <exception cref="InvalidOperationException">If the configuration key is missing.</exception>
     public static string GetCredentialSecret(this IConfiguration config)
     {
-        // With no configured secret the key derives from the host name, so stored credentials
-        // decrypt only where that name matches. Renaming the host, or later setting
-        // CredentialSecret, leaves existing ciphertexts unreadable.
-        return config[CredentialSecretKey] ?? Environment.MachineName;
+        // There is no fallback: a key derived from an easily known value such as the host name
+        // would not protect the stored credentials.
+        return config[CredentialSecretKey]
+            ?? throw new InvalidOperationException("CredentialSecret is required");
     }
 
     /// <summary>

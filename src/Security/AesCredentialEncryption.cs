@@ -16,7 +16,7 @@ public class AesCredentialEncryption : ICredentialEncryption
     /// <summary>
     /// Creates a new instance derived from the specified secret.
     /// </summary>
-    /// <param name="secret">The secret passphrase (config value or machine name).</param>
+    /// <param name="secret">The secret passphrase (the configured CredentialSecret).</param>
     public AesCredentialEncryption(string secret)
     {
         if (string.IsNullOrEmpty(secret))

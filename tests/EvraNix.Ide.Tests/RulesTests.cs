@@ -32,7 +32,7 @@ public class RulesTests
     [Fact]
     public void SecretAndConnectionSettings_FollowTheirFallbacks()
     {
-        Assert.Equal(Environment.MachineName, Config().GetCredentialSecret());
+        Assert.Throws<InvalidOperationException>(() => Config().GetCredentialSecret());
         Assert.Equal("s", Config(("CredentialSecret", "s")).GetCredentialSecret());
 
         Assert.Throws<InvalidOperationException>(() => Config().GetEventStoreConnection());
