@@ -48,6 +48,11 @@ public class IoReadModel : IDisposable, IEventHandler, ITypeRegister
     /// subscriber.
     /// </summary>
     private readonly ConcurrentDictionary<GitRepositoryId, RepositoryIo> _repositories = new();
+    /// <summary>
+    /// Taking an instance and counting it, or uncounting and removing it, happen as one step, so
+    /// a subscriber never gets an instance that the last one's release is about to dispose.
+    /// </summary>
+    private readonly object _gate = new();
     private readonly IGitOperations _gitOperations;
     private readonly ILoggerFactory _loggerFactory;
 
@@ -65,17 +70,31 @@ public class IoReadModel : IDisposable, IEventHandler, ITypeRegister
     {
         var logger = _loggerFactory.CreateLogger<RepositoryIo>();
 
-        // GetOrAdd may run the factory more than once under contention, though only one instance
-        // is kept. The localPath and logger of the first caller win for later subscribers.
-        var io = _repositories.GetOrAdd(id,
-            _ => new RepositoryIo(_gitOperations, localPath, 2, logger: logger));
+        // The localPath and logger of the first caller win for later subscribers.
+        RepositoryIo io;
+        int refCount;
+        lock (_gate)
+        {
+            io = _repositories.GetOrAdd(id,
+                _ => new RepositoryIo(_gitOperations, localPath, 2, logger: logger));
+            refCount = io.IncrementRefCount();
+        }
 
         // Only the subscriber that takes the count from 0 to 1 loads from disk. Later subscribers
         // can receive the instance before that load finishes.
-        if (io.IncrementRefCount() == 1)
+        if (refCount == 1)
         {
-            // First subscriber - load from disk
-            await io.LoadAsync();
+            // First subscriber - load from disk. A load that throws gives its count back, so the
+            // next subscriber builds and loads a fresh instance.
+            try
+            {
+                await io.LoadAsync();
+            }
+            catch
+            {
+                Release(id, io);
+                throw;
+            }
         }
 
         // The subscription captures this exact instance, so Release decrements the object it
@@ -87,12 +106,15 @@ public class IoReadModel : IDisposable, IEventHandler, ITypeRegister
     {
         // When the count reaches zero, the instance leaves the map and is disposed. A later
         // subscribe then builds a fresh one and loads it again.
-        if (io.DecrementRefCount() == 0)
+        lock (_gate)
         {
-            // Last subscriber - remove and dispose
-            if (_repositories.TryRemove(id, out var removed))
+            if (io.DecrementRefCount() == 0)
             {
-                removed.Dispose();
+                // Last subscriber - remove and dispose
+                if (_repositories.TryRemove(id, out var removed))
+                {
+                    removed.Dispose();
+                }
             }
         }
     }
@@ -153,9 +175,9 @@ public class IoReadModel : IDisposable, IEventHandler, ITypeRegister
         if (io != null)
         {
             io.RemoveNode(ev.OldRelativePath);
-            // The renamed path is always added as a file with Renamed status, whatever the source
-            // kind was.
-            io.AddNode(ev.NewRelativePath, isDirectory: false, GitFileStatus.Renamed);
+            // The event does not say what was renamed, so the disk tells. A folder is added with
+            // Renamed status and collapsed; its children load when it is expanded.
+            io.AddNode(ev.NewRelativePath, isDirectory: Directory.Exists(Path.Combine(io.LocalPath, ev.NewRelativePath)), GitFileStatus.Renamed);
         }
         return Task.CompletedTask;
     }

@@ -31,6 +31,11 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
     /// the same time.
     /// </summary>
     private int _refCount;
+    /// <summary>
+    /// Lets one caller at a time change the tree: the refresh loop, the event handlers and callers
+    /// expanding folders run on different threads.
+    /// </summary>
+    private readonly SemaphoreSlim _treeGate = new(1, 1);
 
     public ObservableCollection<FileNode> RootNodes { get; } = new();
 
@@ -84,6 +89,7 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
         if (_disposed) return;
 
         _logger.LogDebug("LoadAsync started for {LocalPath}", _localPath);
+        using var treeGate = await EnterTreeAsync();
         IsLoading = true;
         try
         {
@@ -108,7 +114,7 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
 
             // An empty relative path stands for the repository root. Depth 0 there means root
             // entries plus _maxInitialDepth levels of preloaded subdirectories.
-            await LoadDirectoryAsync(string.Empty, statusDict, RootNodes, 0);
+            await LoadDirectoryAsync(string.Empty, statusDict, RootNodes, null, 0);
 
             UpdatePendingChangesCount();
             _logger.LogDebug("LoadAsync completed. RootNodes: {Count}, PendingChanges: {Pending}", RootNodes.Count, PendingChangesCount);
@@ -182,7 +188,16 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
                     _logger.LogDebug("Drained {Count} additional refresh signals", drained);
 
                 _logger.LogInformation("Triggering refresh for {LocalPath}", _localPath);
-                await RefreshAsync();
+                try
+                {
+                    await RefreshAsync();
+                }
+                catch (Exception ex)
+                {
+                    // A failed pass (a folder gone mid-walk, a path listed twice) leaves the tree
+                    // as it is; the loop goes on, so the next change refreshes it again.
+                    _logger.LogWarning(ex, "Refresh failed for {LocalPath}", _localPath);
+                }
             }
         }
         catch (OperationCanceledException)
@@ -200,6 +215,7 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
         string relativePath,
         Dictionary<string, GitFileStatus> statusDict,
         ObservableCollection<FileNode> targetCollection,
+        FileNode? parentNode,
         int currentDepth)
     {
         // An empty relativePath maps to the repository root itself.
@@ -225,6 +241,7 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
                 RelativePath = entry.RelativePath,
                 IsDirectory = entry.IsDirectory,
                 Status = status,
+                Parent = parentNode,
                 ChildrenLoaded = false
             };
 
@@ -235,7 +252,7 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
             {
                 // Set before recursing so later syncs treat this directory as expanded.
                 node.ChildrenLoaded = true;
-                await LoadDirectoryAsync(entry.RelativePath, statusDict, node.Children, currentDepth + 1);
+                await LoadDirectoryAsync(entry.RelativePath, statusDict, node.Children, node, currentDepth + 1);
                 // Runs after the children exist, because directory status is computed from them.
                 UpdateDirectoryStatus(node);
             }
@@ -247,8 +264,9 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
     /// </summary>
     public async Task LoadChildrenAsync(FileNode directory)
     {
+        using var treeGate = await EnterTreeAsync();
         // Also a no-op for files and for directories already loaded, so repeated expand calls do
-        // no work.
+        // no work, even when one waited at the gate for another to finish loading.
         if (_disposed || !directory.IsDirectory || directory.ChildrenLoaded)
             return;
 
@@ -260,7 +278,7 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
 
         // Depth restarts at 0, so up to _maxInitialDepth further levels beneath this directory are
         // preloaded.
-        await LoadDirectoryAsync(directory.RelativePath, statusDict, directory.Children, 0);
+        await LoadDirectoryAsync(directory.RelativePath, statusDict, directory.Children, directory, 0);
         directory.ChildrenLoaded = true;
         UpdateDirectoryStatus(directory);
     }
@@ -337,6 +355,7 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
     /// </summary>
     public void AddNode(string relativePath, bool isDirectory, GitFileStatus status = GitFileStatus.Unmodified)
     {
+        using var treeGate = EnterTree();
         // Expects '/'-separated paths; a path with no '/' goes to the root.
         var parts = relativePath.Split('/');
         var parentPath = string.Join("/", parts.Take(parts.Length - 1));
@@ -398,6 +417,7 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
     /// </summary>
     public void RemoveNode(string relativePath)
     {
+        using var treeGate = EnterTree();
         var node = FindByPath(relativePath);
         if (node == null)
             return;
@@ -420,10 +440,14 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
     /// </summary>
     public void UpdateStatus(string relativePath, GitFileStatus status)
     {
+        using var treeGate = EnterTree();
         var node = FindByPath(relativePath);
         if (node != null)
         {
             node.Status = status;
+            // The folders above take their status from their children.
+            for (var parent = node.Parent; parent != null; parent = parent.Parent)
+                UpdateDirectoryStatus(parent);
             UpdatePendingChangesCount();
         }
     }
@@ -435,6 +459,7 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
     {
         // Unlike LoadAsync, keeps existing nodes so expansion state and node identity survive.
         if (_disposed) return;
+        using var treeGate = await EnterTreeAsync();
 
         _logger.LogDebug("RefreshAsync (incremental) started for {LocalPath}", _localPath);
 
@@ -570,6 +595,23 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
             insertIndex++;
         }
         collection.Insert(insertIndex, node);
+    }
+
+    private async Task<IDisposable> EnterTreeAsync()
+    {
+        await _treeGate.WaitAsync();
+        return new TreeGateExit(_treeGate);
+    }
+
+    private IDisposable EnterTree()
+    {
+        _treeGate.Wait();
+        return new TreeGateExit(_treeGate);
+    }
+
+    private sealed class TreeGateExit(SemaphoreSlim gate) : IDisposable
+    {
+        public void Dispose() => gate.Release();
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
