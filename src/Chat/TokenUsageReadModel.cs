@@ -198,8 +198,8 @@ public class TokenUsageReadModel : IEventHandler, ITypeRegister
     {
         switch (ev)
         {
-            case ChatSessionStarted e2: await Given(m, e2); break;
-            case ChatResponseCompleted e3: await Given(m, e3); break;
+            case ChatSessionStarted e: await Given(m, e); break;
+            case ChatResponseCompleted e: await Given(m, e); break;
             // Only the two types listed in ITypeRegister are expected; anything else fails loudly.
             default: throw new ArgumentException("Unknown event type", ev.GetType().Name);
         }

@@ -41,7 +41,7 @@ public abstract class AiToolBase : IAiTool
         return new Repositories.GitPath(repoId, (RelativePath)relativePath);
     }
 
-    protected (bool Success, string FullPath, string RelativePath) ResolvePath(string relativePath)
+    protected (bool Success, string FullPath, string Error) ResolvePath(string relativePath)
     {
         var root = GetRepositoryRoot();
         // GetFullPath collapses ".." segments before the bounds check, so "../x" resolves outside

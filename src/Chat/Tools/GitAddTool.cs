@@ -52,8 +52,8 @@ public class GitAddTool : AiToolBase
                 {
                     // Each path is checked first, and the first invalid one stops the whole call,
                     // so nothing is staged when any path is rejected.
-                    var (valid, absPath, error) = ResolvePath(part);
-                    if (!valid) return error!;
+                    var (valid, _, error) = ResolvePath(part);
+                    if (!valid) return error;
                 }
                 filePaths = parts.Select(p => (RelativePath)p).ToImmutableArray();
             }

@@ -47,8 +47,8 @@ public class GitDiscardTool : AiToolBase
                 {
                     // Validation is done in full before anything is discarded, so one bad path
                     // stops the whole request.
-                    var (valid, absPath, error) = ResolvePath(part);
-                    if (!valid) return error!;
+                    var (valid, _, error) = ResolvePath(part);
+                    if (!valid) return error;
                 }
                 filePaths = parts.Select(p => (RelativePath)p).ToImmutableArray();
             }

@@ -52,8 +52,8 @@ public class RestoreCsprojTool : AiToolBase
             return $"{command} succeeded (exit 0):\n{output}";
         }
 
-        var stderr = result.Error.Length > 0 ? $"{output}\nSTDERR:\n{result.Error}" : output;
-        return $"{command} failed (exit {result.ExitCode}):\n{stderr}";
+        var details = result.Error.Length > 0 ? $"{output}\nSTDERR:\n{result.Error}" : output;
+        return $"{command} failed (exit {result.ExitCode}):\n{details}";
     }
 
     public override AIFunction GetFunction()
