@@ -57,7 +57,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IGitFileSystem, GitFileSystem>();
 
         // Register CQRS event handler
-        services.AddSingletonEventHandler<IoReadModel>(MicroPlumberd.FromRelativeStreamPosition.End);
+        services.AddSingletonEventHandler<IoReadModel>(FromRelativeStreamPosition.End);
 
         return services;
     }
@@ -125,7 +125,7 @@ public static class ServiceCollectionExtensions
         {
             // The subscription starts at the stream end, so only events appended after startup
             // reach the processor and earlier chat events are not replayed to it.
-            services.AddSingletonEventHandler<ChatProcessor>(MicroPlumberd.FromRelativeStreamPosition.End);
+            services.AddSingletonEventHandler<ChatProcessor>(FromRelativeStreamPosition.End);
             services.AddHostedService<ChatProcessorStarter>();
         }
 
@@ -161,7 +161,7 @@ public static class ServiceCollectionExtensions
             var service = new CSharpIndexingService(indexer, db, logger);
 
             // Bridge discovered repositories into the CQRS command bus.
-            var commandBus = sp.GetRequiredService<MicroPlumberd.ICommandBus>();
+            var commandBus = sp.GetRequiredService<ICommandBus>();
             var log = sp.GetRequiredService<ILoggerFactory>().CreateLogger("CSharpIndexingService.RepositoryBridge");
             var storage = sp.GetRequiredService<IRepositoryStorageSettings>();
 
@@ -175,7 +175,7 @@ public static class ServiceCollectionExtensions
                 if (relativePath is null)
                 {
                     log.LogWarning(
-                        "Repository {Name} at {Path} is not under any configured BaseDirectory, skipping CQRS registration. Configure additional base directories via repositoryStoragePath.",
+                        "Repository {Name} at {Path} is not under any configured BaseDirectory, skipping CQRS registration. Configure additional base directories via RepositoryStoragePaths.",
                         e.Name, e.DiskPath);
                     return;
                 }
@@ -209,7 +209,7 @@ public static class ServiceCollectionExtensions
 
     public static IServiceCollection AddIdeIndexingDaemon(this IServiceCollection services, IConfiguration configuration)
     {
-        services.Configure<ExtractorOptions>(configuration.GetSection("Indexing"));
+        services.Configure<ExtractorOptions>(configuration.GetSection(ExtractorOptions.SectionName));
         services.AddSingleton<IExtractorRunner, ExtractorRunner>();
         services.AddSingleton<IndexingActivityStore>();
         services.AddSingletonCommandHandler<IndexProjectCommandHandler>();
@@ -224,8 +224,8 @@ public static class ServiceCollectionExtensions
         // half and bytes 8–15 XOR bytes 24–31 the second, each written back in machine byte order.
         // The same name always maps to the same id, so repositories with equal names share one id
         // whatever their paths.
-        var v1 = BitConverter.ToUInt64(hashBytes, 0) ^ BitConverter.ToUInt64(hashBytes, 8*2);
-        var v2 = BitConverter.ToUInt64(hashBytes, 8) ^ BitConverter.ToUInt64(hashBytes, 8*3);
+        var v1 = BitConverter.ToUInt64(hashBytes, 0) ^ BitConverter.ToUInt64(hashBytes, 16);
+        var v2 = BitConverter.ToUInt64(hashBytes, 8) ^ BitConverter.ToUInt64(hashBytes, 24);
 
         Span<byte> s = stackalloc byte[16];
         BitConverter.TryWriteBytes(s, v1);

@@ -165,7 +165,7 @@ public class ChatCommandHandler(
     /// command added to the class must get both lines in both branches and an entry in the command
     /// types.
     /// </summary>
-    static IServiceCollection IServiceTypeRegister.RegisterHandlers(IServiceCollection services, bool scoped = true)
+    static IServiceCollection IServiceTypeRegister.RegisterHandlers(IServiceCollection services, bool scoped)
     {
         if (scoped)
         {

@@ -21,7 +21,7 @@ public class ChatMessage : INotifyPropertyChanged
     /// <summary>
     /// A new message counts as completed unless the caller sets another status.
     /// </summary>
-    private ChatMessageStatus _status = Chat.ChatMessageStatus.Completed;
+    private ChatMessageStatus _status = ChatMessageStatus.Completed;
     private DateTime _timestamp;
     private string? _errorMessage;
     private int _inputTokens;

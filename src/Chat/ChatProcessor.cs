@@ -169,18 +169,18 @@ public class ChatProcessor :
 
         // Create tool context for this chat
         var context = new ToolContext();
-        context.SetContext("ChatId", chatId);
-        context.SetContext("RepositoryId", ev.RepositoryId);
+        context.SetContext(ToolContextKeys.ChatId, chatId);
+        context.SetContext(ToolContextKeys.RepositoryId, ev.RepositoryId);
 
         // Lazy providers for tool context (resolved at tool invocation time)
-        context.SetContext<string>("RepositoryRoot", () =>
+        context.SetContext<string>(ToolContextKeys.RepositoryRoot, () =>
         {
             // Resolved on each tool call, so a change to the repository's local path takes effect
             // later. A missing repository or path yields an empty string, not null.
             var localPath = _repositoryReadModel.GetById(ev.RepositoryId)?.LocalPath;
-            return (localPath.HasValue ? (string?)localPath.Value : null) ?? string.Empty;
+            return localPath ?? string.Empty;
         });
-        context.SetContext<IGitFileSystem?>("GitFileSystem", () =>
+        context.SetContext<IGitFileSystem?>(ToolContextKeys.GitFileSystem, () =>
             _serviceProvider.GetService(typeof(IGitFileSystem)) as IGitFileSystem);
         context.SetContext<SymbolHelpService?>("SymbolHelpService", () =>
             _serviceProvider.GetService(typeof(SymbolHelpService)) as SymbolHelpService);
@@ -190,19 +190,19 @@ public class ChatProcessor :
         // When it is not registered, the key is left out entirely instead of being stored as null.
         var eventAggregatorPool = _serviceProvider.GetService(typeof(IEventAggregatorPool)) as IEventAggregatorPool;
         if (eventAggregatorPool != null)
-            context.SetContext("EventAggregatorPool", eventAggregatorPool);
-        context.SetContext<ICommandBus?>("CommandBus", () =>
+            context.SetContext(ToolContextKeys.EventAggregatorPool, eventAggregatorPool);
+        context.SetContext<ICommandBus?>(ToolContextKeys.CommandBus, () =>
             _serviceProvider.GetService(typeof(ICommandBus)) as ICommandBus);
         // Register global git services so AI tools can resolve git-specific dependencies
-        context.SetContext<IGitOperations?>("GitOperations", () =>
+        context.SetContext<IGitOperations?>(ToolContextKeys.GitOperations, () =>
             _serviceProvider.GetService(typeof(IGitOperations)) as IGitOperations);
-        context.SetContext<IGitRepositoryReadModel?>("GitRepositoryReadModel", () =>
+        context.SetContext<IGitRepositoryReadModel?>(ToolContextKeys.GitRepositoryReadModel, () =>
             _serviceProvider.GetService(typeof(IGitRepositoryReadModel)) as IGitRepositoryReadModel);
-        context.SetContext<ICredentialEncryption?>("CredentialEncryption", () =>
+        context.SetContext<ICredentialEncryption?>(ToolContextKeys.CredentialEncryption, () =>
             _serviceProvider.GetService(typeof(ICredentialEncryption)) as ICredentialEncryption);
 
         // Register options accessor so AI tools can resolve configuration via context
-        context.SetContext<ChatProcessorOptions>("ChatProcessorOptions", () => _options.CurrentValue);
+        context.SetContext<ChatProcessorOptions>(ToolContextKeys.ChatProcessorOptions, () => _options.CurrentValue);
 
         // Overwrites any context that GetOrCreateToolContext built earlier for this chat.
         _contextByChatId[chatId] = context;
@@ -417,7 +417,7 @@ public class ChatProcessor :
                 {
                     // Each file is read on its own. A missing file or a read error is logged and
                     // skipped, so the other attachments are still included.
-                    var gitPath = new GitPath(repositoryId, (RelativePath)relativePath);
+                    var gitPath = new GitPath(repositoryId, relativePath);
                     if (gitFs != null && gitFs.FileExists(gitPath))
                     {
                         var content = await gitFs.ReadAllTextAsync(gitPath);
@@ -488,15 +488,15 @@ public class ChatProcessor :
         return _contextByChatId.GetOrAdd(chatId, _ =>
         {
             var context = new ToolContext();
-            context.SetContext("ChatId", chatId);
-            context.SetContext("RepositoryId", repositoryId);
+            context.SetContext(ToolContextKeys.ChatId, chatId);
+            context.SetContext(ToolContextKeys.RepositoryId, repositoryId);
 
-            context.SetContext<string>("RepositoryRoot", () =>
+            context.SetContext<string>(ToolContextKeys.RepositoryRoot, () =>
             {
                 var localPath = _repositoryReadModel.GetById(repositoryId)?.LocalPath;
-                return (localPath.HasValue ? (string?)localPath.Value : null) ?? string.Empty;
+                return localPath ?? string.Empty;
             });
-            context.SetContext<IGitFileSystem?>("GitFileSystem", () =>
+            context.SetContext<IGitFileSystem?>(ToolContextKeys.GitFileSystem, () =>
                 _serviceProvider.GetService(typeof(IGitFileSystem)) as IGitFileSystem);
             context.SetContext<SymbolHelpService?>("SymbolHelpService", () =>
                 _serviceProvider.GetService(typeof(SymbolHelpService)) as SymbolHelpService);
@@ -504,19 +504,19 @@ public class ChatProcessor :
                 _serviceProvider.GetService(typeof(ICSharpLanguageService)) as ICSharpLanguageService);
             var eventAggregatorPool = _serviceProvider.GetService(typeof(IEventAggregatorPool)) as IEventAggregatorPool;
             if (eventAggregatorPool != null)
-                context.SetContext("EventAggregatorPool", eventAggregatorPool);
-            context.SetContext<ICommandBus?>("CommandBus", () =>
+                context.SetContext(ToolContextKeys.EventAggregatorPool, eventAggregatorPool);
+            context.SetContext<ICommandBus?>(ToolContextKeys.CommandBus, () =>
                 _serviceProvider.GetService(typeof(ICommandBus)) as ICommandBus);
             // Register global git services so AI tools can resolve git-specific dependencies
-            context.SetContext<IGitOperations?>("GitOperations", () =>
+            context.SetContext<IGitOperations?>(ToolContextKeys.GitOperations, () =>
                 _serviceProvider.GetService(typeof(IGitOperations)) as IGitOperations);
-            context.SetContext<IGitRepositoryReadModel?>("GitRepositoryReadModel", () =>
+            context.SetContext<IGitRepositoryReadModel?>(ToolContextKeys.GitRepositoryReadModel, () =>
                 _serviceProvider.GetService(typeof(IGitRepositoryReadModel)) as IGitRepositoryReadModel);
-            context.SetContext<ICredentialEncryption?>("CredentialEncryption", () =>
+            context.SetContext<ICredentialEncryption?>(ToolContextKeys.CredentialEncryption, () =>
                 _serviceProvider.GetService(typeof(ICredentialEncryption)) as ICredentialEncryption);
 
             // Register options accessor so AI tools can resolve configuration via context
-            context.SetContext<ChatProcessorOptions>("ChatProcessorOptions", () => _options.CurrentValue);
+            context.SetContext<ChatProcessorOptions>(ToolContextKeys.ChatProcessorOptions, () => _options.CurrentValue);
 
             return context;
         });

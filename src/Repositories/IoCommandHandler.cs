@@ -205,7 +205,7 @@ public class IoCommandHandler(IPlumberInstance plumber, IGitFileSystem fs) : ISe
     private static readonly Type[] _returnTypes = [];
     private static readonly Type[] _faultTypes = [];
 
-    static IServiceCollection IServiceTypeRegister.RegisterHandlers(IServiceCollection services, bool scoped = true)
+    static IServiceCollection IServiceTypeRegister.RegisterHandlers(IServiceCollection services, bool scoped)
     {
         // Scoped mode registers one handler instance per command interface per scope. Each one is
         // wrapped by the attribute validator, so validation runs before Handle.

@@ -194,7 +194,7 @@ public class IoReadModel : IDisposable, IEventHandler, ITypeRegister
             DirectoryAdded e => Given(m, e),
             DirectoryDeleted e => Given(m, e),
             FileOrDirectoryRenamed e => Given(m, e),
-            _ => throw new ArgumentException("Unknown event type", (string?)ev.GetType().Name)
+            _ => throw new ArgumentException("Unknown event type", ev.GetType().Name)
         });
     }
 

@@ -385,7 +385,7 @@ public partial class RepositoryCommandHandler(
     {
         foreach (var path in paths)
         {
-            var gitPath = new GitPath(id, (RelativePath)path);
+            var gitPath = new GitPath(id, path);
             _eventAggregatorPool.Broadcast(new GitFileContentChanged { Path = gitPath });
         }
     }
@@ -396,7 +396,7 @@ public partial class RepositoryCommandHandler(
     /// per path even when it shows up as both staged and unstaged, or in both snapshots. A snapshot
     /// whose Success is false adds nothing.
     /// </summary>
-    private void NotifyFileChanges(GitRepositoryId id, Git.GitChangesResult before, Git.GitChangesResult after)
+    private void NotifyFileChanges(GitRepositoryId id, GitChangesResult before, GitChangesResult after)
     {
         var affectedPaths = new HashSet<string>();
 

@@ -309,7 +309,7 @@ public class RepositoryIo : INotifyPropertyChanged, IDisposable
     {
         if (!directory.IsDirectory) return;
 
-        var hasChanges = directory.Children.Any(c => c.Status != GitFileStatus.Unmodified || (c.IsDirectory && c.Status != GitFileStatus.Unmodified));
+        var hasChanges = directory.Children.Any(c => c.Status != GitFileStatus.Unmodified);
         directory.Status = hasChanges ? GitFileStatus.Modified : GitFileStatus.Unmodified;
     }
 

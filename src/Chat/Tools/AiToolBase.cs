@@ -34,11 +34,11 @@ public abstract class AiToolBase : IAiTool
             ?? throw new InvalidOperationException("GitFileSystem not set in context");
     }
 
-    protected Repositories.GitPath ResolveGitPath(string relativePath)
+    protected GitPath ResolveGitPath(string relativePath)
     {
         // When no repository id has been set, this passes a default id to GitPath.
         var repoId = Context.GetContext<GitRepositoryId>(ToolContextKeys.RepositoryId);
-        return new Repositories.GitPath(repoId, (RelativePath)relativePath);
+        return new GitPath(repoId, relativePath);
     }
 
     protected (bool Success, string FullPath, string Error) ResolvePath(string relativePath)

@@ -84,7 +84,7 @@ public class FileEditTool : AiToolBase
 
     private void NotifyFileModified(Repositories.GitPath gitPath)
     {
-        var pool = Context.GetContext<IEventAggregatorPool>("EventAggregatorPool");
+        var pool = Context.GetContext<IEventAggregatorPool>(ToolContextKeys.EventAggregatorPool);
         // With no aggregator pool registered, the edit still succeeds and no notification is sent.
         pool?.Broadcast(new GitFileContentChanged { Path = gitPath });
     }

@@ -42,7 +42,7 @@ public class FileWriteTool : AiToolBase
 
     private void NotifyFileModified(Repositories.GitPath gitPath)
     {
-        var pool = Context.GetContext<IEventAggregatorPool>("EventAggregatorPool");
+        var pool = Context.GetContext<IEventAggregatorPool>(ToolContextKeys.EventAggregatorPool);
         pool?.Broadcast(new GitFileContentChanged { Path = gitPath });
     }
 

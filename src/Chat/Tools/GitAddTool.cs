@@ -24,9 +24,9 @@ public class GitAddTool : AiToolBase
     {
         try
         {
-            var commandBus = Context.GetContext<MicroPlumberd.ICommandBus>("CommandBus")
+            var commandBus = Context.GetContext<MicroPlumberd.ICommandBus>(ToolContextKeys.CommandBus)
                 ?? throw new InvalidOperationException("CommandBus not available");
-            var repositoryId = Context.GetContext<GitRepositoryId>("RepositoryId");
+            var repositoryId = Context.GetContext<GitRepositoryId>(ToolContextKeys.RepositoryId);
 
             ImmutableArray<RelativePath> filePaths;
 
@@ -34,7 +34,7 @@ public class GitAddTool : AiToolBase
             // reported is the real number staged.
             if (paths.Trim() == ".")
             {
-                var gitOps = Context.GetContext<IGitOperations>("GitOperations");
+                var gitOps = Context.GetContext<IGitOperations>(ToolContextKeys.GitOperations);
                 if (gitOps == null) throw new InvalidOperationException("GitOperations not available");
                 var repoPath = GetRepositoryRoot();
                 var changes = await gitOps.GetChangesAsync(repoPath, cancellationToken);

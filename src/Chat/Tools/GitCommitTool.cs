@@ -22,10 +22,10 @@ public class GitCommitTool : AiToolBase
     {
         try
         {
-            var commandBus = Context.GetContext<MicroPlumberd.ICommandBus>("CommandBus")
+            var commandBus = Context.GetContext<MicroPlumberd.ICommandBus>(ToolContextKeys.CommandBus)
                 ?? throw new InvalidOperationException("CommandBus not available");
-            var repositoryId = Context.GetContext<GitRepositoryId>("RepositoryId");
-            var options = Context.GetContext<ChatProcessorOptions>("ChatProcessorOptions")
+            var repositoryId = Context.GetContext<GitRepositoryId>(ToolContextKeys.RepositoryId);
+            var options = Context.GetContext<ChatProcessorOptions>(ToolContextKeys.ChatProcessorOptions)
                 ?? throw new InvalidOperationException("ChatProcessorOptions not available");
 
             var authorName = options.CommitAuthorName;
@@ -41,7 +41,7 @@ public class GitCommitTool : AiToolBase
             });
 
             // Get the commit SHA from the latest commit
-            var gitOps = Context.GetContext<IGitOperations>("GitOperations");
+            var gitOps = Context.GetContext<IGitOperations>(ToolContextKeys.GitOperations);
             var repoPath = GetRepositoryRoot();
             var commits = await gitOps.ListCommitsAsync(repoPath, 1, cancellationToken);
             // If the log read fails or is empty, "unknown" is reported instead, even though the

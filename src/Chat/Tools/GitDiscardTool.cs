@@ -23,9 +23,9 @@ public class GitDiscardTool : AiToolBase
     {
         try
         {
-            var commandBus = Context.GetContext<MicroPlumberd.ICommandBus>("CommandBus")
+            var commandBus = Context.GetContext<MicroPlumberd.ICommandBus>(ToolContextKeys.CommandBus)
                 ?? throw new InvalidOperationException("CommandBus not available");
-            var repositoryId = Context.GetContext<GitRepositoryId>("RepositoryId");
+            var repositoryId = Context.GetContext<GitRepositoryId>(ToolContextKeys.RepositoryId);
 
             ImmutableArray<RelativePath> filePaths;
 

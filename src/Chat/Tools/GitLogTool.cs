@@ -21,7 +21,7 @@ public class GitLogTool : AiToolBase
     {
         try
         {
-            var gitOps = Context.GetContext<IGitOperations>("GitOperations")
+            var gitOps = Context.GetContext<IGitOperations>(ToolContextKeys.GitOperations)
                 ?? throw new InvalidOperationException("GitOperations not available");
             var repoPath = GetRepositoryRoot();
 

@@ -19,9 +19,9 @@ public class GitPullTool : AiToolBase
     {
         try
         {
-            var commandBus = Context.GetContext<MicroPlumberd.ICommandBus>("CommandBus")
+            var commandBus = Context.GetContext<MicroPlumberd.ICommandBus>(ToolContextKeys.CommandBus)
                 ?? throw new InvalidOperationException("CommandBus not available");
-            var repositoryId = Context.GetContext<GitRepositoryId>("RepositoryId");
+            var repositoryId = Context.GetContext<GitRepositoryId>(ToolContextKeys.RepositoryId);
 
             await commandBus.SendAsync(repositoryId, new FetchRepository());
             // Success means only that the command was sent without an exception.

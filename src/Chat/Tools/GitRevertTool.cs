@@ -21,9 +21,9 @@ public class GitRevertTool : AiToolBase
     {
         try
         {
-            var commandBus = Context.GetContext<MicroPlumberd.ICommandBus>("CommandBus")
+            var commandBus = Context.GetContext<MicroPlumberd.ICommandBus>(ToolContextKeys.CommandBus)
                 ?? throw new InvalidOperationException("CommandBus not available");
-            var repositoryId = Context.GetContext<GitRepositoryId>("RepositoryId");
+            var repositoryId = Context.GetContext<GitRepositoryId>(ToolContextKeys.RepositoryId);
 
             // The hash is passed on as given, with no check here that it exists.
             await commandBus.SendAsync(repositoryId, new RevertCommit { CommitHash = commitHash });

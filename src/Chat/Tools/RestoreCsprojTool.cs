@@ -35,8 +35,7 @@ public class RestoreCsprojTool : AiToolBase
         // gives an empty full path.
         var (_, fullPath, _) = ResolvePath(path);
 
-        var cli = new DotNetCli();
-        var result = await cli.RestoreAsync(fullPath, cancellationToken);
+        var result = await new DotNetCli().RestoreAsync(fullPath, cancellationToken);
 
         return FormatResult("dotnet restore", result);
     }
