@@ -28,13 +28,13 @@ public class ChatProcessor :
     IEventHandler,
     ITypeRegister
 {
+    private readonly IPlumberInstance _plumber;
+    private readonly IGitRepositoryReadModel _repositoryReadModel;
+    private readonly IChatReadModel _chatReadModel;
     /// <summary>
     /// The chat client is nullable even though the constructor parameter is not, so EnqueueMessage
     /// and TryAutoRenameChatAsync still check it and skip work when it is null.
     /// </summary>
-    private readonly IPlumberInstance _plumber;
-    private readonly IGitRepositoryReadModel _repositoryReadModel;
-    private readonly IChatReadModel _chatReadModel;
     private readonly IChatClient? _chatClient;
     private readonly IOptionsMonitor<ChatProcessorOptions> _options;
     private readonly AiToolRegistry _toolRegistry;

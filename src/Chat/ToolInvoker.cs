@@ -128,7 +128,7 @@ public sealed class ToolInvoker : IToolInvoker
 
     /// <summary>
     /// Resolves string chatId to a structured ChatId.
-    /// Parses "chat-{guid}" format or falls back to deterministic GUID from string.
+    /// Parses "ch-{guid}" format or falls back to deterministic GUID from string.
     /// </summary>
     private static ChatId ResolveChatId(string chatId)
     {
